@@ -27,6 +27,8 @@ namespace RaldaVio.Network.Bridge
         /// CopyBackingFieldsToState and refreshed from it by CopyStateToBackingFields.
         /// </summary>
         private int[] _SyncIntArray;
+        [Networked, Capacity(2)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -56,6 +58,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData4 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(4)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -81,6 +85,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData6 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(6)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -106,6 +112,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData8 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(8)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -131,6 +139,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData12 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(12)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -156,6 +166,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData16 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(16)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -181,6 +193,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData32 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(32)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
@@ -206,6 +220,8 @@ namespace RaldaVio.Network.Bridge
     public partial class NetworkBridgeData64 : NetworkBridgeData
     {
         private int[] _SyncIntArray;
+        [Networked, Capacity(64)]
+        public NetworkArray<int> SyncIntArray { get; }
         public override NetworkArray<int> IntArray => SyncIntArray;
 
         /// <summary>
