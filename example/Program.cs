@@ -1,9 +1,11 @@
 // The start: plays the host's part on the stand-ins in stubs/. Two peers in one process share a
-// NetworkBridgeData4, then a NetworkBridge is spawned on the first.
+// NetworkBridgeData4, then a NetworkBridge is spawned on the first; last, a lift moves an avatar.
 using System;
 using System.Text;
 using Fusion;
+using RaldaVio.Avatar.Holders.Handlers;
 using RaldaVio.Network.Bridge;
+using RootMotion.FinalIK;
 using UnityEngine;
 
 var runnerA = new NetworkRunner(1);
@@ -40,6 +42,12 @@ bridge.SyncStringArray.Set(0, "a string longer than sixteen characters");
 Console.WriteLine($"NetworkBridge: array lengths {bridge.SyncByteArray.Length}, {bridge.SyncIntArray.Length}, {bridge.SyncFloatArray.Length}, " +
     $"{bridge.SyncVector2Array.Length}, {bridge.SyncVector3Array.Length}, {bridge.SyncVector4Array.Length}, {bridge.SyncStringArray.Length}; " +
     $"string entry \"{bridge.SyncStringArray[0]}\"");
+
+var avatar = new GameObject();
+var solver = avatar.AddComponent<VRIK>().solver;
+avatar.AddComponent<VRIKHandler>().VRIKAddPlatformMotion(new Vector3(0, 0, 2), new Quaternion(0, 0.7071068f, 0, 0.7071068f), new Vector3(1, 0, 2));
+var rotation = solver.rotation;
+Console.WriteLine($"Avatar: solver position {solver.position}, rotation ({rotation.x}, {rotation.y}, {rotation.z}, {rotation.w})");
 
 static NetworkBridgeData4 Peer(string name, NetworkRunner runner)
 {

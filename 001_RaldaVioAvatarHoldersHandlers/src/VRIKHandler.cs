@@ -1,3 +1,4 @@
+using RootMotion.FinalIK;
 using UnityEngine;
 
 namespace RaldaVio.Avatar.Holders.Handlers
@@ -14,6 +15,7 @@ namespace RaldaVio.Avatar.Holders.Handlers
 		/// </summary>
 		public void VRIKAddPlatformMotion(Vector3 deltaPosition, Quaternion deltaRotation, Vector3 platformPivot)
 		{
+			GetComponent<VRIK>().solver.AddPlatformMotion(deltaPosition, deltaRotation, platformPivot);
 		}
 
 		#endregion Public methods

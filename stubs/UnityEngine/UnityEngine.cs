@@ -48,6 +48,19 @@ namespace UnityEngine
     public struct Vector3
     {
         public float x, y, z;
+
+        public Vector3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4
@@ -58,5 +71,31 @@ namespace UnityEngine
     public struct Quaternion
     {
         public float x, y, z, w;
+
+        public Quaternion(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static Quaternion identity => new Quaternion(0, 0, 0, 1);
+
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
+            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
+        /// <summary>Turns the point: v + 2w(q × v) + 2q × (q × v), with q the vector part.</summary>
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            var t = new Vector3(2 * (q.y * v.z - q.z * v.y), 2 * (q.z * v.x - q.x * v.z), 2 * (q.x * v.y - q.y * v.x));
+            return new Vector3(
+                v.x + q.w * t.x + q.y * t.z - q.z * t.y,
+                v.y + q.w * t.y + q.z * t.x - q.x * t.z,
+                v.z + q.w * t.z + q.x * t.y - q.y * t.x);
+        }
     }
 }
