@@ -38,9 +38,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 2;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             // The base runs first so inherited state is written before this array.
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
@@ -67,9 +67,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 4;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -94,9 +94,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 6;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -121,9 +121,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 8;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -148,9 +148,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 12;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -175,9 +175,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 16;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -202,9 +202,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 32;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
@@ -229,9 +229,9 @@ namespace RaldaVio.Network.Bridge
         /// </summary>
         public override int IntCount => 64;
 
-        public override void CopyBackingFieldsToState(bool m)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(m);
+            base.CopyBackingFieldsToState(firstTime);
             NetworkBehaviourUtils.InitializeNetworkArray(SyncIntArray, _SyncIntArray, "SyncIntArray");
         }
 
