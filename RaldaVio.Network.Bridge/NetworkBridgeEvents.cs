@@ -71,7 +71,7 @@ namespace RaldaVio.Network.Bridge
                 // The message must not be null, since .Length would throw. Size is the 8-byte
                 // header plus a 4-byte length plus the data, rounded up to 4. For 5 bytes:
                 // (5+4+3)&-4 = 12, so 20 in all; for 0 bytes, 12.
-                rpcByteCount += (message.Length * 1 + 4 + 3 & -4);
+                rpcByteCount += (message.Length + 4 + 3 & -4);
                 if (!SimulationMessage.CanAllocateUserPayload(rpcByteCount))
                 {
                     NetworkBehaviourUtils.NotifyRpcPayloadSizeExceeded("System.Void RaldaVio.Network.Bridge.NetworkBridgeEvents::RPC_SendMessageToAll(System.Byte[],Fusion.RpcInfo)", rpcByteCount);
@@ -84,14 +84,14 @@ namespace RaldaVio.Network.Bridge
                     SimulationMessage* simulationMessagePtr = SimulationMessage.Allocate(Runner.Simulation, rpcByteCount);
                     byte* pData = (byte*)simulationMessagePtr + 28;
                     *(RpcHeader*)pData = RpcHeader.Create(Object.Id, ObjectIndex, 1);
-                    int num = 8;
-                    *(int*)(pData + num) = message.Length;
-                    int num2 = num + 4;
-                    // num ends at the aligned end of the data, equal to rpcByteCount: 8 + 4 + 8 =
+                    int offset = 8;
+                    *(int*)(pData + offset) = message.Length;
+                    int dataOffset = offset + 4;
+                    // offset ends at the aligned end of the data, equal to rpcByteCount: 8 + 4 + 8 =
                     // 20 for a 5-byte message.
-                    num = (Native.CopyFromArray((void*)(pData + num2), message) + 3 & -4) + num2;
+                    offset = (Native.CopyFromArray(pData + dataOffset, message) + 3 & -4) + dataOffset;
                     // Offset is stored in bits, so 20 bytes gives 160.
-                    simulationMessagePtr->Offset = num * 8;
+                    simulationMessagePtr->Offset = offset * 8;
                     Runner.SendRpc(simulationMessagePtr);
                 }
                 // Every authority case passed the check above, so the sender always receives its
@@ -124,7 +124,7 @@ namespace RaldaVio.Network.Bridge
             else
             {
                 int rpcByteCount = 8;
-                rpcByteCount += (message.Length * 1 + 4 + 3 & -4);
+                rpcByteCount += (message.Length + 4 + 3 & -4);
                 if (!SimulationMessage.CanAllocateUserPayload(rpcByteCount))
                 {
                     NetworkBehaviourUtils.NotifyRpcPayloadSizeExceeded("System.Void RaldaVio.Network.Bridge.NetworkBridgeEvents::RPC_SendMessageToProxies(System.Byte[],Fusion.RpcInfo)", rpcByteCount);
@@ -135,11 +135,11 @@ namespace RaldaVio.Network.Bridge
                     SimulationMessage* simulationMessagePtr = SimulationMessage.Allocate(Runner.Simulation, rpcByteCount);
                     byte* pData = (byte*)simulationMessagePtr + 28;
                     *(RpcHeader*)pData = RpcHeader.Create(Object.Id, ObjectIndex, 2);
-                    int num = 8;
-                    *(int*)(pData + num) = message.Length;
-                    int num2 = num + 4;
-                    num = (Native.CopyFromArray((void*)(pData + num2), message) + 3 & -4) + num2;
-                    simulationMessagePtr->Offset = num * 8;
+                    int offset = 8;
+                    *(int*)(pData + offset) = message.Length;
+                    int dataOffset = offset + 4;
+                    offset = (Native.CopyFromArray(pData + dataOffset, message) + 3 & -4) + dataOffset;
+                    simulationMessagePtr->Offset = offset * 8;
                     Runner.SendRpc(simulationMessagePtr);
                 }
                 // The sender receives the message locally only if it is itself a proxy (bit 4).
@@ -175,7 +175,7 @@ namespace RaldaVio.Network.Bridge
                 // only raised locally below.
                 if ((localAuthorityMask & 1) != 1)
                 {
-                    rpcByteCount += (message.Length * 1 + 4 + 3 & -4);
+                    rpcByteCount += (message.Length + 4 + 3 & -4);
                     if (!SimulationMessage.CanAllocateUserPayload(rpcByteCount))
                     {
                         NetworkBehaviourUtils.NotifyRpcPayloadSizeExceeded("System.Void RaldaVio.Network.Bridge.NetworkBridgeEvents::RPC_SendMessageToController(System.Byte[],Fusion.RpcInfo)", rpcByteCount);
@@ -186,11 +186,11 @@ namespace RaldaVio.Network.Bridge
                         SimulationMessage* simulationMessagePtr = SimulationMessage.Allocate(Runner.Simulation, rpcByteCount);
                         byte* pData = (byte*)simulationMessagePtr + 28;
                         *(RpcHeader*)pData = RpcHeader.Create(Object.Id, ObjectIndex, 3);
-                        int num = 8;
-                        *(int*)(pData + num) = message.Length;
-                        int num2 = num + 4;
-                        num = (Native.CopyFromArray((void*)(pData + num2), message) + 3 & -4) + num2;
-                        simulationMessagePtr->Offset = num * 8;
+                        int offset = 8;
+                        *(int*)(pData + offset) = message.Length;
+                        int dataOffset = offset + 4;
+                        offset = (Native.CopyFromArray(pData + dataOffset, message) + 3 & -4) + dataOffset;
+                        simulationMessagePtr->Offset = offset * 8;
                         Runner.SendRpc(simulationMessagePtr);
                     }
                 }
@@ -241,7 +241,7 @@ namespace RaldaVio.Network.Bridge
                     else
                     {
                         int rpcByteCount = 8;
-                        rpcByteCount += (message.Length * 1 + 4 + 3 & -4);
+                        rpcByteCount += (message.Length + 4 + 3 & -4);
                         if (!SimulationMessage.CanAllocateUserPayload(rpcByteCount))
                             NetworkBehaviourUtils.NotifyRpcPayloadSizeExceeded("System.Void RaldaVio.Network.Bridge.NetworkBridgeEvents::RPC_SendMessageToPlayer(Fusion.PlayerRef,System.Byte[])", rpcByteCount);
                         else
@@ -251,16 +251,15 @@ namespace RaldaVio.Network.Bridge
                             SimulationMessage* simulationMessagePtr = SimulationMessage.Allocate(Runner.Simulation, rpcByteCount);
                             byte* pData = (byte*)simulationMessagePtr + 28;
                             *(RpcHeader*)pData = RpcHeader.Create(Object.Id, ObjectIndex, 4);
-                            int num = 8;
-                            *(int*)(pData + num) = message.Length;
-                            int num2 = num + 4;
-                            num = (Native.CopyFromArray((void*)(pData + num2), message) + 3 & -4) + num2;
-                            simulationMessagePtr->Offset = num * 8;
-                            NetworkRunner runner = Runner;
+                            int offset = 8;
+                            *(int*)(pData + offset) = message.Length;
+                            int dataOffset = offset + 4;
+                            offset = (Native.CopyFromArray(pData + dataOffset, message) + 3 & -4) + dataOffset;
+                            simulationMessagePtr->Offset = offset * 8;
                             // The target must be set before SendRpc, or the message is not
                             // addressed to the chosen player.
                             simulationMessagePtr->SetTarget(player);
-                            runner.SendRpc(simulationMessagePtr);
+                            Runner.SendRpc(simulationMessagePtr);
                         }
                     }
 
